@@ -341,12 +341,12 @@ namespace NinjaTrader.NinjaScript.AddOns
 				else if (key == "scaleDelay" && isNumber) next.ScaleDelay = number;
 				else if (key == "monitor")
 				{
-					// A part that isn't a whole number becomes -1, which fails the width and
-					// height test below when it lands there.
-					int[] parts = value.Split(',').Select(x => { int n; return int.TryParse(x.Trim(), out n) ? n : -1; }).ToArray();
+					// A part that isn't a whole number becomes null, which leaves the line out
+					// wherever it lands.
+					int?[] parts = value.Split(',').Select(x => { int n; return int.TryParse(x.Trim(), out n) ? n : (int?)null; }).ToArray();
 					// "100,0,1920,1080" becomes the rectangle from 100,0 to 2020,1080.
-					if (parts.Length == 4 && parts[2] > 0 && parts[3] > 0)
-						next.Monitors.Add(new Rect32 { Left = parts[0], Top = parts[1], Right = parts[0] + parts[2], Bottom = parts[1] + parts[3] });
+					if (parts.Length == 4 && !parts.Contains(null) && parts[2] > 0 && parts[3] > 0)
+						next.Monitors.Add(new Rect32 { Left = parts[0].Value, Top = parts[1].Value, Right = parts[0].Value + parts[2].Value, Bottom = parts[1].Value + parts[3].Value });
 				}
 			}
 			shotSettings = next;
