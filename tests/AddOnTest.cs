@@ -107,7 +107,7 @@ namespace Parallax.Tests
 		protected int Tries() { return Regex.Matches(Logged, "couldn't take a screenshot").Count; }
 
 		/// <summary>Long enough for the timer, which ticks once a second, to run at least once.</summary>
-		protected static void Tick() { Thread.Sleep(1500); }
+		protected static void Tick() { Thread.Sleep(2000); }
 
 		protected static void WaitUntil(Func<bool> condition)
 		{

@@ -120,10 +120,12 @@ namespace Parallax.Tests
 			// The settings file is read again once it changes.
 			Settings("trigger=allFills");
 			Tick();
+			// A scale-in, then the close, which is an exit alone.
 			Live(account, ES, -1);
-			WaitUntil(() => Tries() == 4);
+			Live(account, ES, 2);
+			WaitUntil(() => Tries() == 5);
 			Tick();
-			Assert.Equal(4, Tries());
+			Assert.Equal(5, Tries());
 		}
 
 		[Fact]
