@@ -578,9 +578,7 @@ namespace NinjaTrader.NinjaScript.AddOns
 			string id = string.IsNullOrEmpty(execution.ExecutionId)
 				? execution.OrderId + "|" + execution.Time.Ticks + "|" + execution.Quantity
 				: execution.ExecutionId;
-			// Added before the line is written, so if the write fails the fill still counts as
-			// written until the set is read from the file again.
-			if (!identifiers.Add(id)) return false;
+			if (identifiers.Contains(id)) return false;
 			var line = Start("fill", account, execution.Instrument, execution.OrderId);
 			Field(line, "time", Iso(ToUtc(execution.Time)));
 			Field(line, "side", Signed(execution) > 0 ? "buy" : "sell");
@@ -592,6 +590,9 @@ namespace NinjaTrader.NinjaScript.AddOns
 			Field(line, "commission", execution.Commission + execution.Fee);
 			Field(line, "note", "");
 			Append(path, line.Append('}').ToString());
+			// Added only once the line is written, so a fill whose write failed is written when the
+			// history is next read.
+			identifiers.Add(id);
 			return true;
 		}
 

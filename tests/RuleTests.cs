@@ -26,12 +26,18 @@ namespace Parallax.Tests
 			Execution removed = Fill(account, ES, 1, "E2", DateTime.Now);
 			account.Executions.Remove(removed);
 			account.RaiseExecutionUpdate(removed, Operation.Remove);
+			// A fill that couldn't be appended while the journal held the file isn't counted as
+			// written, so the next connect writes it.
+			Execution locked = Fill(account, ES, 1, "E3", DateTime.Now);
+			using (File.OpenRead(Path.Combine(Folder, EsFile)))
+				Assert.ThrowsAny<IOException>(() => account.RaiseExecutionUpdate(locked, Operation.Add));
 			Account.RaiseAccountStatusUpdate(account, ConnectionStatus.Disconnected);
 			Account.RaiseAccountStatusUpdate(account, ConnectionStatus.Connected);
+			Assert.Equal(3, Lines(EsFile).Length);
 			Stop();
 			// Started again, it has only the file to tell what it wrote before.
 			Start();
-			Assert.Equal(2, Lines(EsFile).Length);
+			Assert.Equal(3, Lines(EsFile).Length);
 		}
 
 		[Fact]
