@@ -317,10 +317,10 @@ namespace NinjaTrader.NinjaScript.AddOns
 			string path = Path.Combine(folder, "screenshot-settings.txt");
 			// A deleted file turns screenshots back off, since Trigger's default is "off".
 			if (!File.Exists(path)) { shotSettings = new ShotSettings(); return; }
-			DateTime written = File.GetLastWriteTimeUtc(path);
+			DateTime writeTime = File.GetLastWriteTimeUtc(path);
 			// Compared with the write time of the last read, so an unchanged file isn't parsed
 			// again every second.
-			if (written == shotSettingsRead) return;
+			if (writeTime == shotSettingsRead) return;
 			var next = new ShotSettings();
 			foreach (var raw in File.ReadAllLines(path, Encoding.UTF8))
 			{
@@ -350,7 +350,7 @@ namespace NinjaTrader.NinjaScript.AddOns
 				}
 			}
 			shotSettings = next;
-			shotSettingsRead = written;
+			shotSettingsRead = writeTime;
 		}
 
 		private void ScheduleShots(Account account, Execution execution, int before, int after)
