@@ -491,9 +491,9 @@ namespace NinjaTrader.NinjaScript.AddOns
 					return;
 				}
 				// With no monitors in the settings, every monitor Windows reports is taken.
-				List<Rect32> captions = monitors.Count > 0 ? monitors : AllMonitors();
-				for (int i = 0; i < captions.Count; i++)
-					SaveShot(shot, "desktop", captions[i], captions[i], shotFolder,
+				List<Rect32> areas = monitors.Count > 0 ? monitors : AllMonitors();
+				for (int i = 0; i < areas.Count; i++)
+					SaveShot(shot, "desktop", areas[i], areas[i], shotFolder,
 						name + "__" + (i + 1));
 			}
 			finally
